@@ -1,0 +1,8 @@
+// SKELETON: to be replaced by the real FeatureSettingsWindow.
+using System;
+using System.Windows;
+namespace Fingertip {
+public class FeatureSettingsWindow:Window{
+    public static void Diagnostics(ToolboxApp app){}
+}
+}

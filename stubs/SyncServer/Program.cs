@@ -1,0 +1,2 @@
+// SKELETON
+namespace SyncServer { public static class Program { public static int Main(string[] args) { return 0; } } }

@@ -1,0 +1,4 @@
+using Xunit;
+namespace Fingertip.Tests {
+public class SmokeTests { [Fact] public void Defaults(){ Assert.NotEmpty(Fingertip.Store.Defaults().Actions); } }
+}
