@@ -3,6 +3,7 @@ using System;
 using System.Windows;
 namespace Fingertip {
 public class FeatureSettingsWindow:Window{
+    public FeatureSettingsWindow(ToolboxApp app){}
     public static void Diagnostics(ToolboxApp app){}
 }
 }
