@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -295,5 +296,165 @@ public sealed class GestureSupport : IDisposable {
     [DllImport("user32.dll", EntryPoint = "SetWindowsHookEx", CharSet = CharSet.Auto, SetLastError = true)] private static extern nint SetHook(int kind, Native.HookProc callback, nint module, uint thread);
     [DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx", SetLastError = true)] private static extern bool RemoveHook(nint hook);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint pid);
+}
+
+/// <summary>
+/// Sequences, eligibility and action checks shared by the gesture hook, the settings window and
+/// the gesture.json validation of a sync bundle.
+/// </summary>
+public static class GestureRules {
+    /// <summary>
+    /// The four single directions and every ordered pair of two different ones, in the order the
+    /// settings window lists them. U is up on screen, where y grows downward.
+    /// </summary>
+    public static readonly string[] Sequences = { "U", "D", "L", "R", "UD", "UL", "UR", "DU", "DL", "DR", "LU", "LD", "LR", "RU", "RD", "RL" };
+    public static bool ValidSequence(string sequence) { return sequence != null && Array.IndexOf(Sequences, sequence) >= 0; }
+    /// <summary>
+    /// False for a blank process name, this program's own process, and a process on the blocked
+    /// list, which uses the same matching as the other triggers.
+    /// </summary>
+    public static bool IsEligible(bool enabled, bool paused, string blockedProcesses, string process, int pid, int ownPid) {
+        return enabled && !paused && !string.IsNullOrWhiteSpace(process) && pid != ownPid && !TriggerRules.IsBlocked(blockedProcesses, process);
+    }
+    /// <summary>Ids (ordinal) of the actions that can run; actions with a blank id are left out.</summary>
+    public static ISet<string> LiveIds(IEnumerable<ActionSpec> actions) {
+        return new HashSet<string>(actions.Where(a => Runnable(a) && !string.IsNullOrWhiteSpace(a.Id)).Select(a => a.Id), StringComparer.Ordinal);
+    }
+    public static bool Runnable(ActionSpec action) { return action != null && string.IsNullOrEmpty(action.Unsupported) && action.Steps != null && action.Steps.Count > 0; }
+}
+/// <summary>The content of gesture.json. Bindings maps a sequence to an action id, or to null for an empty slot.</summary>
+public sealed class GestureDocument {
+    public bool Enabled { get; set; }
+    public int Threshold { get; set; }
+    public Dictionary<string, string> Bindings { get; set; }
+    public GestureDocument() { Threshold = 40; Bindings = new Dictionary<string, string>(StringComparer.Ordinal); }
+}
+public sealed class GestureDecision { public bool Consume { get; set; } public string ActionId { get; set; } public string Sequence { get; set; } }
+/// <summary>
+/// Tracks one right-button stroke. Only a completed, allowed and bound release is consumed; every
+/// other event passes through to the program under the pointer.
+/// </summary>
+public sealed class GestureState {
+    private const int WmMouseMove = 512, WmRButtonDown = 516, WmRButtonUp = 517;
+    private readonly int threshold;
+    private readonly IDictionary<string, string> bindings;
+    private int cornerX, cornerY;
+    public GestureState(int threshold, IDictionary<string, string> bindings) {
+        this.threshold = threshold; this.bindings = bindings ?? new Dictionary<string, string>(StringComparer.Ordinal); Sequence = "";
+    }
+    public bool Active { get; private set; }
+    /// <summary>The directions so far; a third different direction makes it three letters long, which matches nothing.</summary>
+    public string Sequence { get; private set; }
+    public void Cancel() { Active = false; Sequence = ""; }
+    public GestureDecision Accept(int message, int x, int y, long milliseconds, bool allowed, ISet<string> liveIds) {
+        var decision = new GestureDecision();
+        if (message == WmRButtonDown) {
+            // The press always passes: a menu the target shows on press cannot be withdrawn later.
+            Cancel(); if (allowed) { Active = true; cornerX = x; cornerY = y; }
+        } else if (Active && (message == WmMouseMove || message == WmRButtonUp) && !allowed) {
+            Cancel();
+        } else if (Active && message == WmMouseMove) {
+            int dx = x - cornerX, dy = y - cornerY;
+            // A segment counts once the pointer travels the threshold along the dominant axis from
+            // the last corner; the corner then moves to the pointer.
+            if (Math.Max(Math.Abs(dx), Math.Abs(dy)) < threshold) return decision;
+            string direction = Math.Abs(dx) >= Math.Abs(dy) ? (dx > 0 ? "R" : "L") : (dy > 0 ? "D" : "U");
+            cornerX = x; cornerY = y;
+            if (!Sequence.EndsWith(direction, StringComparison.Ordinal) && Sequence.Length < 3) Sequence += direction;
+        } else if (Active && message == WmRButtonUp) {
+            string sequence = Sequence, id; Cancel();
+            if (GestureRules.ValidSequence(sequence) && bindings.TryGetValue(sequence, out id) && id != null && liveIds != null && liveIds.Contains(id)) {
+                decision.Consume = true; decision.ActionId = id; decision.Sequence = sequence;
+            }
+        }
+        return decision;
+    }
+}
+/// <summary>What GestureFile.Load found. Bytes is null when no file existed; Save compares them with the disk.</summary>
+public sealed class GestureLoadState {
+    internal string Path;
+    internal byte[] Bytes;
+    public GestureDocument Document { get; internal set; }
+    public string Error { get; internal set; }
+}
+/// <summary>Reads and writes gesture.json. A file that cannot be read is reported and never overwritten.</summary>
+public static class GestureFile {
+    private const int MaxBytes = 64 * 1024;
+    private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
+    private static readonly string[] Keys = { "Version", "Enabled", "Threshold", "Bindings" };
+    /// <summary>A missing file or folder gives null.</summary>
+    private static byte[] Read(string path) {
+        try {
+            using (var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var copy = new MemoryStream()) {
+                if (source.Length > MaxBytes) throw new InvalidDataException("gesture.json 超过 64 KB。");
+                source.CopyTo(copy);
+                // Checked again because the file can grow between the length test and the read.
+                if (copy.Length > MaxBytes) throw new InvalidDataException("gesture.json 超过 64 KB。");
+                return copy.ToArray();
+            }
+        } catch (FileNotFoundException) { return null; } catch (DirectoryNotFoundException) { return null; }
+    }
+    /// <summary>Runs on load and on save, with the same rules as gesture.json in a sync bundle.</summary>
+    private static void Validate(GestureDocument document) {
+        if (document == null || document.Threshold < 20 || document.Threshold > 160) throw new InvalidDataException("每段距离必须为 20～160 像素。");
+        if (document.Bindings == null || document.Bindings.Keys.Any(key => !GestureRules.ValidSequence(key))) throw new InvalidDataException("手势绑定含未知的方向组合。");
+    }
+    private static GestureDocument Parse(byte[] bytes) {
+        // The strict decoder throws on invalid UTF-8; a leading BOM is dropped.
+        var root = Store.Json().DeserializeObject(Utf8.GetString(bytes).TrimStart('\uFEFF')) as IDictionary<string, object>;
+        object version, enabled, threshold, bindings;
+        // Unknown keys reject the file rather than being dropped by the next save.
+        if (root == null || root.Keys.Any(key => !Keys.Contains(key, StringComparer.Ordinal)) || !root.TryGetValue("Version", out version) || !(version is int) || (int)version != 1)
+            throw new InvalidDataException("需要 Version=1，且只能包含 Version、Enabled、Threshold、Bindings。");
+        if (!root.TryGetValue("Enabled", out enabled) || !(enabled is bool) || !root.TryGetValue("Threshold", out threshold) || !(threshold is int)
+            || !root.TryGetValue("Bindings", out bindings) || !(bindings is IDictionary<string, object>))
+            throw new InvalidDataException("Enabled、Threshold 或 Bindings 缺失或类型不对。");
+        var document = new GestureDocument { Enabled = (bool)enabled, Threshold = (int)threshold };
+        foreach (var pair in (IDictionary<string, object>)bindings) {
+            if (pair.Value != null && !(pair.Value is string)) throw new InvalidDataException("手势绑定只能保存动作 ID 或 null。");
+            document.Bindings[pair.Key] = (string)pair.Value;
+        }
+        Validate(document);
+        return document;
+    }
+    /// <summary>A missing file gives the defaults. Any other failure gives the defaults with an Error naming the file.</summary>
+    public static GestureLoadState Load(string path) {
+        var state = new GestureLoadState { Path = path, Document = new GestureDocument() };
+        try {
+            state.Bytes = Read(path);
+            if (state.Bytes != null) state.Document = Parse(state.Bytes);
+        } catch (Exception error) { state.Error = "无法读取方向手势配置，原文件已保留。修复或移走该文件后重新打开设置。\n" + path + "\n" + error.Message; }
+        return state;
+    }
+    private static void CheckUnchanged(GestureLoadState state, string path) {
+        byte[] current = Read(path);
+        if ((current == null) != (state.Bytes == null) || (current != null && !current.SequenceEqual(state.Bytes)))
+            throw new IOException("gesture.json 已被其他操作修改。请关闭设置，重新打开后再保存；原文件已保留。");
+    }
+    /// <summary>
+    /// Writes a temporary file in the same folder and swaps it in only while the file on disk
+    /// still holds the bytes that were loaded; null bytes mean the file must still be absent.
+    /// </summary>
+    public static void Save(GestureLoadState state, GestureDocument document) {
+        if (state == null || state.Error != null) throw new InvalidOperationException("不能覆盖未能读取的方向手势配置。");
+        Validate(document);
+        // Serialized before the disk is touched, so a failure here leaves everything unchanged.
+        byte[] bytes = Utf8.GetBytes(Store.Json().Serialize(new Dictionary<string, object> {
+            { "Version", 1 }, { "Enabled", document.Enabled }, { "Threshold", document.Threshold }, { "Bindings", document.Bindings } }));
+        if (bytes.Length > MaxBytes) throw new InvalidDataException("方向手势配置超过 64 KB，未保存。");
+        string path = Path.GetFullPath(state.Path), directory = Path.GetDirectoryName(path);
+        CheckUnchanged(state, path);
+        Directory.CreateDirectory(directory);
+        // Same folder keeps Move/Replace on one volume; CreateNew never reuses an existing file.
+        string temp = Path.Combine(directory, ".gesture-" + Guid.NewGuid().ToString("N") + ".tmp");
+        try {
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { output.Write(bytes, 0, bytes.Length); output.Flush(true); }
+            // Checked again after writing, to narrow the gap before the swap.
+            CheckUnchanged(state, path);
+            // File.Move fails if a file appeared meanwhile; File.Replace needs an existing target.
+            if (state.Bytes == null) File.Move(temp, path); else File.Replace(temp, path, null);
+        } finally { if (File.Exists(temp)) File.Delete(temp); }
+    }
 }
 }
