@@ -454,6 +454,8 @@ public static class GestureFile {
             CheckUnchanged(state, path);
             // File.Move fails if a file appeared meanwhile; File.Replace needs an existing target.
             if (state.Bytes == null) File.Move(temp, path); else File.Replace(temp, path, null);
+            // The state now matches the disk, so a later save compares against what was written.
+            state.Bytes = bytes; state.Document = document;
         } finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 }
