@@ -16,7 +16,7 @@ namespace Fingertip {
             Topmost = true; WindowStartupLocation = WindowStartupLocation.CenterScreen; FontFamily = new FontFamily("Microsoft YaHei UI"); Background = Brushes.White;
             var root = new StackPanel { Margin = new Thickness(24) }; Content = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             root.Children.Add(Label("账号与云同步", 23)); root.Children.Add(Label("登录后自动备份动作、场景及触发设置，换电脑可恢复配置。", 13));
-            var address = new TextBox { Text = "https://sync.example", IsReadOnly = true, Margin = new Thickness(0,12,0,12), Padding=new Thickness(8), Background=Brushes.WhiteSmoke };
+            var address = new TextBox { Text = CloudTransport.Address, IsReadOnly = true, Margin = new Thickness(0,12,0,12), Padding=new Thickness(8), Background=Brushes.WhiteSmoke };
             root.Children.Add(address); account = Label("", 15); root.Children.Add(account);
             root.Children.Add(Label("用户名（2～24 位中文、字母、数字或下划线）", 12));
             // MaxLength enforces only the upper bounds in the labels. Minimum lengths and allowed

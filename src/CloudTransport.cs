@@ -8,7 +8,7 @@ namespace Fingertip
 {
     internal sealed class CloudTransport : IDisposable
     {
-        internal const string Address = "https://sync.example";
+        internal static readonly string Address = Environment.GetEnvironmentVariable("FINGERTIP_SYNC_URL") is string url && !string.IsNullOrWhiteSpace(url) ? url : "https://sync.example";
         private HttpWebRequest active;
         private bool disposed;
         private readonly object gate = new object();
