@@ -59,14 +59,15 @@ public class Manager : Window {
  public void ImportClipboard(string scene){ClipboardActionData data;ImportResult r;try{data=ActionClipboard.Read();r=Importer.Parse(data.Json);}catch(Exception e){UI.Error(e);return;}foreach(var a in r.Actions)a.Scene=scene;Preview(r,"导入预览 · "+data.Source);}
  /// <summary>
  /// The title must start with "导入预览" (IsConfigurationEditing). Confirming appends every action;
- /// those that cannot run keep their Unsupported text, so their tiles stay disabled.
+ /// those that cannot run keep their Unsupported text, so their tiles stay disabled. If the save
+ /// refuses them, the appended actions are taken out again so later saves still work.
  /// </summary>
  void Preview(ImportResult r,string title){var w=Own(new Window{Title=title,Width=620,Height=520,MinWidth=420,MinHeight=320,WindowStartupLocation=WindowStartupLocation.CenterOwner});var root=new DockPanel{Margin=new Thickness(24)};w.Content=root;
   var head=UI.T(r.Summary,14,UI.Ink);DockPanel.SetDock(head,Dock.Top);root.Children.Add(head);
   var foot=new WrapPanel{Margin=new Thickness(0,16,0,0),HorizontalAlignment=HorizontalAlignment.Right};foot.Children.Add(UI.Btn("取消",delegate{w.Close();}));foot.Children.Add(UI.Btn("全部导入",delegate{w.DialogResult=true;},true));DockPanel.SetDock(foot,Dock.Bottom);root.Children.Add(foot);
   var list=new ListBox{BorderBrush=UI.Line,Margin=new Thickness(0,12,0,0)};ScrollViewer.SetHorizontalScrollBarVisibility(list,ScrollBarVisibility.Disabled);root.Children.Add(list);
   foreach(var a in r.Actions){var p=new StackPanel{Margin=new Thickness(2,4,2,4)};p.Children.Add(UI.T(a.Title,13,UI.Ink));p.Children.Add(string.IsNullOrEmpty(a.Unsupported)?UI.T(a.Steps.Count+" 个步骤",12,UI.Muted):UI.T(a.Unsupported,12,Warn));list.Items.Add(p);}
-  if(w.ShowDialog()!=true)return;app.Data.Actions.AddRange(r.Actions);app.Changed();Status("已导入 "+r.Actions.Count+" 个动作");}
+  if(w.ShowDialog()!=true)return;int n=app.Data.Actions.Count;app.Data.Actions.AddRange(r.Actions);try{app.Save();}catch(Exception e){app.Data.Actions.RemoveRange(n,r.Actions.Count);UI.Error(e);return;}app.Changed();Status("已导入 "+r.Actions.Count+" 个动作");}
  public void CopyActionToClipboard(ActionSpec action){ActionClipboard.Copy(action);Status("已复制动作 · "+action.Title);}
  /// <summary>
  /// The whole settings object is written as UTF-8 without a byte order mark; Importer recognises
