@@ -67,7 +67,7 @@ public class Manager : Window {
   var foot=new WrapPanel{Margin=new Thickness(0,16,0,0),HorizontalAlignment=HorizontalAlignment.Right};foot.Children.Add(UI.Btn("取消",delegate{w.Close();}));foot.Children.Add(UI.Btn("全部导入",delegate{w.DialogResult=true;},true));DockPanel.SetDock(foot,Dock.Bottom);root.Children.Add(foot);
   var list=new ListBox{BorderBrush=UI.Line,Margin=new Thickness(0,12,0,0)};ScrollViewer.SetHorizontalScrollBarVisibility(list,ScrollBarVisibility.Disabled);root.Children.Add(list);
   foreach(var a in r.Actions){var p=new StackPanel{Margin=new Thickness(2,4,2,4)};p.Children.Add(UI.T(a.Title,13,UI.Ink));p.Children.Add(string.IsNullOrEmpty(a.Unsupported)?UI.T(a.Steps.Count+" 个步骤",12,UI.Muted):UI.T(a.Unsupported,12,Warn));list.Items.Add(p);}
-  if(w.ShowDialog()!=true)return;int n=app.Data.Actions.Count;app.Data.Actions.AddRange(r.Actions);try{app.Save();}catch(Exception e){app.Data.Actions.RemoveRange(n,r.Actions.Count);UI.Error(e);return;}app.Changed();Status("已导入 "+r.Actions.Count+" 个动作");}
+  if(w.ShowDialog()!=true)return;int n=app.Data.Actions.Count;app.Data.Actions.AddRange(r.Actions);try{app.Changed();}catch(Exception e){app.Data.Actions.RemoveRange(n,r.Actions.Count);UI.Error(e);return;}Status("已导入 "+r.Actions.Count+" 个动作");}
  public void CopyActionToClipboard(ActionSpec action){ActionClipboard.Copy(action);Status("已复制动作 · "+action.Title);}
  /// <summary>
  /// The whole settings object is written as UTF-8 without a byte order mark; Importer recognises
