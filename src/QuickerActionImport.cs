@@ -70,7 +70,6 @@ namespace Fingertip
             // parent's catch and marks the whole composite unsupported.
             if (data == null) throw new ArgumentException("动作数据不能为空。");
             int type;
-            Need(int.TryParse(S(data, "ActionType"), out type), "Quicker ActionType 必须是数字。");
             var a = new ActionSpec {
                 Title = S(data, "Title"),
                 Description = S(data, "Description"),
@@ -81,6 +80,7 @@ namespace Fingertip
             if (string.IsNullOrWhiteSpace(a.Title)) a.Title = "导入动作";
             if (string.IsNullOrEmpty(a.Glyph)) a.Glyph = "↓";
             try {
+                Need(int.TryParse(S(data, "ActionType"), out type), "Quicker ActionType 必须是数字。");
                 Need(depth <= 16, "动作嵌套超过 16 层。");
                 Need(!Flag(data, "UseTemplate"), "动作引用 Quicker 模板，暂不能独立运行。");
                 Need(string.IsNullOrEmpty(S(data, "ContextMenuData")), "动作包含自定义菜单，暂未适配。");

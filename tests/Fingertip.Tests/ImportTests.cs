@@ -49,6 +49,7 @@ public class ImportTests {
     [InlineData("{'ActionType':11,'Title':'t','Data':'json:{\"FileName\":\"a.exe\",\"Verb\":\"x\"}'}", "启动选项")]
     [InlineData("{'ActionType':2,'Title':'t','Data':'https://a.b/','DelayMs':'60001'}", "动作延时")]
     [InlineData("{'ActionType':21,'Title':'t','Children':[{'ActionType':99,'Title':'c'}]}", "子动作无法运行")]
+    [InlineData("{'ActionType':'网址','Title':'t','Data':'https://a.b/'}", "必须是数字")]
     public void UnconvertibleKeepsOriginal(string json, string reason) {
         var a = Importer.Parse(json).Actions.Single();
         Assert.Empty(a.Steps);
