@@ -238,7 +238,7 @@ namespace Fingertip {
     private sealed class ToolbarWindow : Window {
       internal readonly ToolboxApp App;
       private Configuration state;
-      private readonly Button[] buttons=new Button[8];
+      private readonly Button[] buttons=new Button[SlotCount];
       private readonly System.Windows.Controls.TextBlock status,grip;
       private readonly System.Windows.Threading.DispatcherTimer refresh,dragPoll;
       private System.Windows.Interop.HwndSource source;
@@ -261,8 +261,8 @@ namespace Fingertip {
         grip=new System.Windows.Controls.TextBlock{Text="悬浮工具栏 · 拖动移动",Background=Brushes.WhiteSmoke,Padding=new Thickness(5),Cursor=Cursors.SizeAll};
         header.Children.Add(grip);
         status=new System.Windows.Controls.TextBlock{FontSize=10,Foreground=Brushes.DimGray,TextTrimming=TextTrimming.CharacterEllipsis,Margin=new Thickness(0,4,0,0)};DockPanel.SetDock(status,Dock.Bottom);root.Children.Add(status);
-        System.Windows.Controls.Primitives.UniformGrid grid=new System.Windows.Controls.Primitives.UniformGrid{Rows=1,Columns=8};root.Children.Add(grid);
-        for(int index=0;index<8;index++){
+        System.Windows.Controls.Primitives.UniformGrid grid=new System.Windows.Controls.Primitives.UniformGrid{Rows=1,Columns=SlotCount};root.Children.Add(grid);
+        for(int index=0;index<SlotCount;index++){
           int slot=index;
           Button button=new Button{Margin=new Thickness(2,0,2,0),Focusable=false,IsTabStop=false,Padding=new Thickness(2)};
           button.Click+=delegate{
@@ -419,7 +419,7 @@ namespace Fingertip {
         RefreshActions();
       }
       private void RefreshActions(){
-        for(int index=0;index<8;index++){
+        for(int index=0;index<SlotCount;index++){
           ActionSpec action=FloatingActions.ResolveAction(FloatingActions.Catalog(App),state.ActionIds[index]);
           buttons[index].Content=new System.Windows.Controls.TextBlock{Text=action==null?"（空）":action.Title,TextTrimming=TextTrimming.CharacterEllipsis,TextAlignment=TextAlignment.Center};
           buttons[index].IsEnabled=FloatingActions.editor==null&&!state.ReadOnly&&!dragging&&FloatingActions.Runnable(action);
@@ -457,8 +457,8 @@ namespace Fingertip {
         // that row keeps them.
         foreach(string id in state.ActionIds.Where(id=>id!=null&&seen.Add(id)))choices.Add(new Choice{Id=id,Label="（已删除，显示为空） "+id});
         StackPanel rows=new StackPanel{};ScrollViewer scroll=new ScrollViewer{Content=rows,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};root.Children.Add(scroll);
-        ComboBox[] boxes=new ComboBox[8];
-        for(int index=0;index<8;index++){
+        ComboBox[] boxes=new ComboBox[SlotCount];
+        for(int index=0;index<SlotCount;index++){
           DockPanel row=new DockPanel{Margin=new Thickness(0,0,0,8)};rows.Children.Add(row);
           row.Children.Add(new System.Windows.Controls.TextBlock{Text=(index+1)+".",Width=28,VerticalAlignment=VerticalAlignment.Center});
           ComboBox box=new ComboBox{ItemsSource=choices,DisplayMemberPath="Label",MinHeight=30,IsEnabled=!state.ReadOnly};

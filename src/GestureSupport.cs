@@ -84,10 +84,10 @@ public sealed class GestureSupport : IDisposable {
         keyboardProc = OnKey; mouseProc = OnMouse;
         // The keyboard hook goes in first and the mouse hook only if it succeeded, so a stroke can
         // never start without Esc being able to cancel it.
-        keyboardHook = SetHook(13, keyboardProc, Native.GetModuleHandle(null), 0);
+        keyboardHook = SetHook(Native.WH_KEYBOARD_LL, keyboardProc, Native.GetModuleHandle(null), 0);
         if (keyboardHook == IntPtr.Zero) hookError = "无法安装 Esc 取消钩子：" + Marshal.GetLastWin32Error();
         else {
-            mouseHook = SetHook(14, mouseProc, Native.GetModuleHandle(null), 0);
+            mouseHook = SetHook(Native.WH_MOUSE_LL, mouseProc, Native.GetModuleHandle(null), 0);
             if (mouseHook == IntPtr.Zero) hookError = "无法安装鼠标钩子：" + Marshal.GetLastWin32Error();
         }
         // A partial install is rolled back so that both hooks are always present or both absent.

@@ -122,7 +122,7 @@ public static class RadialMenu {
     double radius=Math.Sqrt(x*x+y*y); if(radius<=InnerRadius||radius>OuterRadius)return -1;
     // Angle is in degrees clockwise from straight up, because screen y grows downward. For
     // example, (100,0) gives 90°, index 2 (右), and (0,-100) gives 0°, index 0 (上).
-    double angle=Math.Atan2(x,-y)*180/Math.PI; if(angle<0)angle+=360; int index=((int)Math.Floor((angle+22.5)/45))%8;
+    double angle=Math.Atan2(x,-y)*180/Math.PI; if(angle<0)angle+=360; int index=((int)Math.Floor((angle+22.5)/45))%SlotCount;
     // The delta is folded into -180..180. A slot counts only within ±21° of its centre, so the 3°
     // gap on each side of a sector boundary returns -1.
     double delta=(angle-index*45+540)%360-180; return Math.Abs(delta)<HalfSector?index:-1;
@@ -168,10 +168,10 @@ public static class RadialMenu {
   }
 
   sealed class RingSurface : FrameworkElement {
-    readonly ToolboxApp app; readonly SlotState state; readonly RingWindow window; readonly Geometry[] sectors=new Geometry[8];
+    readonly ToolboxApp app; readonly SlotState state; readonly RingWindow window; readonly Geometry[] sectors=new Geometry[SlotCount];
     readonly Brush paper=Paint("#F6F5F2"),ink=Paint("#343A40"),muted=Paint("#72797E"),line=Paint("#C5CACB"),hover=Paint("#DEE6E8"),pressed=Paint("#C6D4D7"),disabled=Paint("#A2A6A7");
     int hot=-1,down=-1;
-    internal RingSurface(ToolboxApp app,SlotState state,RingWindow window){ this.app=app; this.state=state; this.window=window; Width=Height=Diameter; Focusable=true; ToolTip=state.Error; AutomationProperties.SetName(this,"方向菜单：移动鼠标选择，单击运行，Esc 关闭"); for(int i=0;i<8;i++)sectors[i]=Sector(i); }
+    internal RingSurface(ToolboxApp app,SlotState state,RingWindow window){ this.app=app; this.state=state; this.window=window; Width=Height=Diameter; Focusable=true; ToolTip=state.Error; AutomationProperties.SetName(this,"方向菜单：移动鼠标选择，单击运行，Esc 关闭"); for(int i=0;i<SlotCount;i++)sectors[i]=Sector(i); }
     static Brush Paint(string color){ var brush=new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)); brush.Freeze(); return brush; }
     static Point Polar(double radius,double degrees){ double angle=degrees*Math.PI/180; return new Point(Center+radius*Math.Sin(angle),Center-radius*Math.Cos(angle)); }
     static Geometry Sector(int index){
@@ -189,7 +189,7 @@ public static class RadialMenu {
       // A transparent fill makes the whole square hit-testable, including the corners outside the
       // ring.
       base.OnRender(drawing); drawing.DrawRectangle(Brushes.Transparent,null,new Rect(0,0,Diameter,Diameter));
-      for(int i=0;i<8;i++){ var action=RadialMenu.Resolve(app,state.Slots[i]); bool runnable=RadialMenu.Runnable(action);
+      for(int i=0;i<SlotCount;i++){ var action=RadialMenu.Resolve(app,state.Slots[i]); bool runnable=RadialMenu.Runnable(action);
         // The pressed colour shows only while the pointer stays on the slot it went down on and
         // that action can run.
         drawing.DrawGeometry(i==down&&i==hot&&runnable?pressed:(i==hot?hover:paper),new Pen(line,1),sectors[i]);
@@ -229,8 +229,8 @@ public static class RadialMenu {
       var save=new Button{Content="保存",Padding=new Thickness(20,7,20,7),IsEnabled=state.Error==null}; buttons.Children.Add(save);
       var controls=new StackPanel(); root.Children.Add(new ScrollViewer{Content=controls,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
       var choices=new List<Choice>{new Choice{Id=null,Label="（空）"}}; foreach(var action in UniqueActions(Catalog(app)))choices.Add(new Choice{Id=action.Id,Label=(string.IsNullOrWhiteSpace(action.Scene)?"未分类":action.Scene)+" · "+ActionTitle(action)+(string.IsNullOrEmpty(action.Unsupported)?"":"（不可运行）")});
-      var boxes=new ComboBox[8];
-      for(int i=0;i<8;i++){ var row=new Grid{Margin=new Thickness(0,0,0,10)}; row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(68)}); row.ColumnDefinitions.Add(new ColumnDefinition()); controls.Children.Add(row); row.Children.Add(new TextBlock{Text=Directions[i],VerticalAlignment=VerticalAlignment.Center});
+      var boxes=new ComboBox[SlotCount];
+      for(int i=0;i<SlotCount;i++){ var row=new Grid{Margin=new Thickness(0,0,0,10)}; row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(68)}); row.ColumnDefinitions.Add(new ColumnDefinition()); controls.Children.Add(row); row.Children.Add(new TextBlock{Text=Directions[i],VerticalAlignment=VerticalAlignment.Center});
         // An ID not found among the choices falls back to （空）.
         var combo=new ComboBox{ItemsSource=choices,DisplayMemberPath="Label",MinHeight=32,IsEnabled=state.Error==null,HorizontalContentAlignment=HorizontalAlignment.Stretch}; combo.SelectedItem=choices.FirstOrDefault(c=>string.Equals(c.Id,state.Slots[i],StringComparison.Ordinal))??choices[0]; boxes[i]=combo;
         Grid.SetColumn(combo,1); row.Children.Add(combo); AutomationProperties.SetName(combo,Directions[i]+"方动作"); }
