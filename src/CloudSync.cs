@@ -215,7 +215,7 @@ namespace Fingertip
             object value = CloudBundle.Required(root, "revision");
             // Only integer JSON values (int or long) that are zero or greater are accepted.
             // Fractions, strings and negatives are rejected.
-            if ((value is int || value is long) == false || Convert.ToInt64(value, CultureInfo.InvariantCulture) < 0) throw CloudBundle.Invalid();
+            if (!(value is int || value is long) || Convert.ToInt64(value, CultureInfo.InvariantCulture) < 0) throw CloudBundle.Invalid();
             return Convert.ToInt64(value, CultureInfo.InvariantCulture);
         }
         void DeferRestore(string mode = "auto")
@@ -266,7 +266,7 @@ namespace Fingertip
                 // decision before reading the incoming bundle. If another
                 // process edits a file between the capture task and later
                 // remote operations, restore refuses to overwrite that edit.
-                IDictionary<string, byte[]> localFiles = await Task.Run((Func<IDictionary<string, byte[]>>)SnapshotFiles);
+                IDictionary<string, byte[]> localFiles = await Task.Run(SnapshotFiles);
                 if (!Current(generation)) return;
                 // The token is re-read after the snapshot, so edits before the fingerprint are
                 // already included in it and do not block a restore.

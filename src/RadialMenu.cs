@@ -71,10 +71,10 @@ public static class RadialMenu {
     // A missing file or directory leaves the defaults with Original null and Error null. Any other
     // failure sets Error and keeps the defaults.
     try{ state.Original=ReadBytes(path);
-      var deserialized=Store.Json().DeserializeObject(Encoding.UTF8.GetString(state.Original).TrimStart('\uFEFF')) as IDictionary<string,object>;
+      var root=Store.Json().DeserializeObject(Encoding.UTF8.GetString(state.Original).TrimStart('\uFEFF')) as IDictionary<string,object>;
       // The root must be an object whose Version deserializes as the int 1 and whose Slots is an
       // array.
-      object version,values; var root=deserialized; if(root==null||!root.TryGetValue("Version",out version)||!(version is int)||(int)version!=1||!root.TryGetValue("Slots",out values)||!(values is object[])) throw new FormatException("需要 Version=1 和 Slots 数组。");
+      object version,values; if(root==null||!root.TryGetValue("Version",out version)||!(version is int)||(int)version!=1||!root.TryGetValue("Slots",out values)||!(values is object[])) throw new FormatException("需要 Version=1 和 Slots 数组。");
       var array=(object[])values; if(array.Any(value=>value!=null&&!(value is string))) throw new FormatException("方向位置只能保存动作 ID 或 null。");
       state.Slots=NormalizeSlots(array.Select(value=>(string)value),actions,false);
     }catch(System.IO.FileNotFoundException){ }
