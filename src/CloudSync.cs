@@ -246,7 +246,7 @@ namespace Fingertip
             // In auto mode a pending conflict is never resolved silently; the user must choose.
             if (state.Conflict && mode == "auto") { ShowAccount(); Notify("请选择「上传本机」「恢复云端」或取消；自动同步已暂停。"); return; }
             deferredMode = null;
-            long generation = state.Generation, token = editVersion;
+            long generation = state.Generation, seenEdits = editVersion;
             string authToken = session.Token;
             string localPayload = null, incoming = null, preserve = null, response = null;
             IDictionary<string, object> responseRoot = null;
@@ -268,9 +268,9 @@ namespace Fingertip
                 // remote operations, restore refuses to overwrite that edit.
                 IDictionary<string, byte[]> localFiles = await Task.Run(SnapshotFiles);
                 if (!Current(generation)) return;
-                // The token is re-read after the snapshot, so edits before the fingerprint are
+                // The edit count is re-read after the snapshot, so edits before the fingerprint are
                 // already included in it and do not block a restore.
-                token = editVersion;
+                seenEdits = editVersion;
                 response = await Task.Run(delegate { return transport.Request("GET", "/api/sync", authToken, null); });
                 if (!Current(generation)) return;
                 responseRoot = CloudBundle.ObjectValue(CloudBundle.Json().DeserializeObject(response));
@@ -307,7 +307,7 @@ namespace Fingertip
                     // The restore is abandoned if an edit was counted after the snapshot, if the
                     // in-memory actions changed, or if any file differs from the fingerprint taken
                     // before the GET.
-                    if (token != editVersion || ActionsJson() != actions || !CloudFiles.Same(localFiles, CloudFiles.ReadSnapshot(home)))
+                    if (seenEdits != editVersion || ActionsJson() != actions || !CloudFiles.Same(localFiles, CloudFiles.ReadSnapshot(home)))
                     {
                         dirtyAt = DateTime.UtcNow.AddSeconds(2);
                         // A one-time user choice must survive an ordinary edit
